@@ -4,7 +4,6 @@ using System.Linq;
 using System.Diagnostics;
 
 using Aoc;
-using Aoc.Cdo;
 using Aoc.Collections;
 
 using ZalviLor;

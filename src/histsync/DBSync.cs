@@ -7,12 +7,12 @@ using System.Xml.Serialization;
 using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Description;
-using Lanralin;
+using Aoc;
 using ZalviLor;
 using ACE = ZalviLor;
 
 using C = ZalviLor.Commands;
-using U = Lanralin.Utils;
+using U = Aoc.Utils;
 using System.Web.Services.Protocols;
 
 namespace HistSync
@@ -188,10 +188,10 @@ namespace HistSync
         private string GetPackagesDownDir(string conn_str)
         {
             string data_source_pattern = @"Data Source\s*=\s*(.*)zalvilor.db\s*$"; 
-            if (conn_str != (Lanralin.rx)(Lanralin.rx_i)data_source_pattern)
+            if (conn_str != (Aoc.rx)(Aoc.rx_i)data_source_pattern)
                 return null;
            
-            var dir = Lanralin.rx.D1;  //get the first data source
+            var dir = Aoc.rx.D1;  //get the first data source
             if(dir == "" || dir == @".\")
                 dir = Directory.GetCurrentDirectory();
             dir = Path.Combine(dir, "Packages");
@@ -339,7 +339,7 @@ namespace HistSync
             sqcmd.InputKind = (C.SqlInputKind)Enum.Parse(typeof(C.SqlInputKind), doc.DocumentElement.GetElementsByTagName("InputKind")[0].InnerText);       
          }
 
-        private void Execute(string name, LanralinSyncSql sq, C.HistCommand cmd)
+        private void Execute(string name, AocSyncSql sq, C.HistCommand cmd)
         {
             ZalviLorSQL.Instance.ConnectionString = context_.GetConnectionString(name);
             
@@ -433,7 +433,7 @@ namespace HistSync
             string input_name = package_name + ".pkg";
             Logger.WriteInfo("unpack {0}", package_name);
             ZalviLor.Zip.Decompress(input_name, null);
-            foreach(var f in Directory.GetFiles(@".\"))
+            foreach(var f in Directory.GetFiles("."))
             {
                 var fi = new FileInfo(f);
                 Logger.WriteInfo("unpack {0}  {1} Kb  ooo", fi.Name, Math.Round(fi.Length/1024.0, 2));

@@ -5,7 +5,7 @@ using ACE = ZalviLor;
 using System.Data;
 using System.Data.SqlClient;
 using System.Reflection;
-using Lanralin;
+using Aoc;
 
 namespace ZalviLor.Commands
 {

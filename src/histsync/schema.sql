@@ -1,0 +1,1 @@
+CREATE TABLE Packages (UpdateId int PRIMARY KEY, TimeStamp datetime, Description nvarchar(max));
