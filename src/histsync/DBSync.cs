@@ -285,13 +285,13 @@ namespace HistSync
                         try
                         {
                             Environment.CurrentDirectory = PKG_DIR;
-                            if (this.PackagesSourceDir == null)
+                            if (sourceDir == null)
                             {
                                 Download(id, myDir); //since it will also copy to pack dir if present
                             }
                             else
                             {
-                                CopyFile(id, this.PackagesSourceDir);
+                                CopyFile(id, sourceDir);
                             }
                             Unpack(id);
                             var sqcmd = Context.GetSqlScriptCommand(name);
