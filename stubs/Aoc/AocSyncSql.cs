@@ -16,7 +16,7 @@ namespace Aoc
             if (connectionString.IndexOf("Initial Catalog", StringComparison.OrdinalIgnoreCase) >= 0)
                 connection_ = new SqlConnection(connectionString);
             else
-                connection_ = new SqliteConnection(connectionString);
+                connection_ = new SqliteConnection(connectionString + ";Enlist=N"); // not in a transaction that a WCF call leaves current
         }
 
         public string ConnectionString { get; private set; }
