@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace HistSync.Tests
@@ -16,7 +15,7 @@ namespace HistSync.Tests
             using (var w = new WorkDir().WithDatabase())
             {
                 var listen = "localhost:" + AOnline.FreePort();
-                var p = WorkDir.Start("mono", "\"" + Path.Combine(WorkDir.Bin, "histsync.exe") + "\" -proxy -url aonline://" + aonline.Address + " -listen " + listen, proxy.Dir);
+                var p = proxy.Start("-proxy -url aonline://" + aonline.Address + " -listen " + listen);
                 while (!p.StandardOutput.ReadLine().Contains("enter 'quit' to exit")) ;
                 Assert.Equal(0, w.Run("-url proxy://" + listen));
                 p.StandardInput.WriteLine("quit");

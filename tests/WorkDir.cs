@@ -79,9 +79,17 @@ namespace HistSync.Tests
             get { return System.IO.File.ReadAllText(File("histsync.log")); }
         }
 
+        /// <summary>
+        /// starts histsync.exe here
+        /// </summary>
+        public Process Start(string args)
+        {
+            return Start("mono", "\"" + Path.Combine(Bin, "histsync.exe") + "\" " + args, Dir);
+        }
+
         public int Run(string args)
         {
-            using (var p = Start("mono", "\"" + Path.Combine(Bin, "histsync.exe") + "\" " + args, Dir))
+            using (var p = Start(args))
             {
                 Output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
