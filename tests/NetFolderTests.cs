@@ -28,7 +28,11 @@ namespace HistSync.Tests
             using (var w = new WorkDir().WithDatabase())
             {
                 var url = Url(w, 1, 2);
-                Assert.Equal(0, w.Run(url));
+                // packages that can't be written, as on a read-only share
+                WorkDir.Start("chattr", "-R +i source/Packages", w.Dir).WaitForExit();
+                var exitCode = w.Run(url);
+                WorkDir.Start("chattr", "-R -i source/Packages", w.Dir).WaitForExit();
+                Assert.Equal(0, exitCode);
                 Assert.Equal("1\n2", w.Sql("SELECT v FROM Daily ORDER BY rowid"));
                 Assert.Equal("2", w.Sql("SELECT MAX(UpdateId) FROM Packages"));
                 Assert.Empty(Directory.GetFileSystemEntries(w.File("pkg")));
@@ -57,6 +61,7 @@ namespace HistSync.Tests
             {
                 var url = Url(w, 1);
                 WorkDir.Package(w.File("source/Packages"), 2, "INSERT INTO Nowhere VALUES (2);\nINSERT INTO Packages (UpdateId) VALUES (2);\n");
+                WorkDir.Package(w.File("source/Packages"), 3);
                 FolderDatabase(w);
                 Assert.Equal(0, w.Run(url));
                 Assert.Contains("fail update 2", w.Log);

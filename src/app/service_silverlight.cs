@@ -353,7 +353,7 @@ namespace HistSync
         {
             try
             {
-                using (BinaryReader reader = new BinaryReader(File.Open(fname, FileMode.Open)))
+                using (BinaryReader reader = new BinaryReader(File.OpenRead(fname)))
                 {
                     return reader.ReadBytes((int)reader.BaseStream.Length);
                 }

@@ -100,7 +100,7 @@ namespace HistSync
                     ReceiveTimeout = new TimeSpan(0, 2, 0),
                 };
                 serviceHost.AddServiceEndpoint(typeof(IHistSyncService), tcpbinding, baseAddress);
-                ((ServiceDebugBehavior)serviceHost.Description.Behaviors[typeof(ServiceDebugBehavior)]).IncludeExceptionDetailInFaults = true;
+                ((ServiceDebugBehavior)serviceHost.Description.Behaviors[typeof(ServiceDebugBehavior)]).IncludeExceptionDetailInFaults = false;
                 serviceHost.Open();
                 Logger.WriteInfo("Listen at " + baseAddress.AbsoluteUri);
 
@@ -314,6 +314,10 @@ namespace HistSync
                         }
                         CleanPackageDirectory();
                         Logger.WriteInfo("END import daily " + id + " for " + name);
+                        if (err != 0)
+                        {
+                            break;
+                        }
                     }
                 }
                 else
