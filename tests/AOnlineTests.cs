@@ -69,7 +69,7 @@ namespace HistSync.Tests
             using (var w = new WorkDir().WithDatabase())
             {
                 Assert.Equal(0, w.Run("-url aonline://localhost:" + AOnline.FreePort()));
-                Assert.Contains("Failed to connect lanralin webservice", w.Log);
+                Assert.Contains("Failed to connect AOC webservice", w.Log);
                 Assert.Equal("", w.Sql("SELECT MAX(UpdateId) FROM Packages"));
             }
         }

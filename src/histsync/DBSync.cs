@@ -157,11 +157,11 @@ namespace HistSync
             }
             catch (SoapException ex)
             {
-                HistSyncApp.LogError(ex, "Error encountered at lanralin webservice");
+                HistSyncApp.LogError(ex, "Error encountered at AOC webservice");
             }
             catch (System.Net.WebException ex)
             {
-                HistSyncApp.LogError(ex, "Failed to connect lanralin webservice: " + Context.Uri);
+                HistSyncApp.LogError(ex, "Failed to connect AOC webservice: " + Context.Uri);
             }
             catch (FaultException ex)
             {
