@@ -91,7 +91,7 @@ namespace HistSync
                 readerQuotas.MaxArrayLength = Int32.MaxValue;
                 var tcpbinding = new System.ServiceModel.NetTcpBinding()
                 {
-                    MaxReceivedMessageSize = 2147483647,
+                    MaxReceivedMessageSize = Int32.MaxValue,
                     ReaderQuotas = readerQuotas,
                     Security =
                     {
