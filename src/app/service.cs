@@ -213,7 +213,7 @@ EXAMPLES
                 }
                 try
                 {
-                    System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(processId);
+                    System.Diagnostics.Process.GetProcessById(processId);
                     return (processId != System.Diagnostics.Process.GetCurrentProcess().Id);
                 }
                 catch

@@ -125,7 +125,6 @@ namespace HistSync
             if (!connectionsSqlCommands_.ContainsKey(connectionName))
                 throw new Exception("unkown connection name: " + connectionName);
             Trace.Assert(connections_.ContainsKey(connectionName), "internal error - not in connection " + connectionName);
-            var connection = connections_[connectionName];
             return connectionsSqlCommands_[connectionName](connectionName);
         }
 

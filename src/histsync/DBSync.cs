@@ -259,14 +259,12 @@ namespace HistSync
                 int err = 0;
                 if (masterId > thisId)
                 {
-                    Package[] pkgs = null;
-                    int s = thisId;
                     int len = masterId - thisId;
                     if (Context.IsFromNetUpdate && len > MaxPackagesToUpdate)
                     {
                         return -1;
                     }
-                    pkgs = serviceClient_.GetPackagesForUpdate(s, len);
+                    Package[] pkgs = serviceClient_.GetPackagesForUpdate(thisId, len);
                     if (pkgs.Length == 0)
                     {
                         return -2;
@@ -399,9 +397,8 @@ namespace HistSync
             if (buffer != null)
                 Logger.WriteInfo("receive " + buffer.Length);
             string short_name = string.Format("zalvilor_{0}.pkg", id);            
-            string pkg_name = short_name;
-            Logger.WriteInfo("save to {0}\\{1}", Environment.CurrentDirectory, pkg_name);
-            using (FileStream f = new FileStream(pkg_name, FileMode.CreateNew, FileAccess.Write))
+            Logger.WriteInfo("save to {0}\\{1}", Environment.CurrentDirectory, short_name);
+            using (FileStream f = new FileStream(short_name, FileMode.CreateNew, FileAccess.Write))
             {
                 f.Write(buffer, 0, buffer.Length);
                 f.Flush();
@@ -416,7 +413,7 @@ namespace HistSync
             if(File.Exists(dir_pkg_name) == false)
             {
                 Logger.WriteInfo("Copy package file {0} to {1} folder ...", short_name, downDir);
-                File.Copy(pkg_name, dir_pkg_name);
+                File.Copy(short_name, dir_pkg_name);
             }
         }
 

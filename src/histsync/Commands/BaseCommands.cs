@@ -16,7 +16,7 @@ namespace ZalviLor.Commands
 
         public CSVTableAttribute(Type type)
         {
-            this.CSVTableType = type; ;
+            this.CSVTableType = type;
         }
     }
 
@@ -122,7 +122,7 @@ namespace ZalviLor.Commands
         protected override void SqlImport()
         {
             ZalviLorSQL db = ZalviLorSQL.Instance;
-            db.Queries.ImportIntraDay(new DateTime?(this.Date));
+            db.Queries.ImportIntraDay(this.Date);
         }
     }
     [CSVTable(typeof(ACE.ZalviLorCommonDataSet.CSVTaseSecListDataTable))]
